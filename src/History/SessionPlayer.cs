@@ -1,0 +1,9 @@
+namespace Client.History
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    class SessionPlayer
+    {
+    }
+}

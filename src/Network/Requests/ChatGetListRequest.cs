@@ -1,0 +1,9 @@
+namespace Client.Network.Requests {
+	class ChatGetListRequest : PacketOut {
+		/// <summary>
+		/// Header-only packet with zero body length.
+		/// </summary>
+		public ChatGetListRequest() : base(RequestPacketCodes.ChatGetUsersRequest, 0) {
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Client.Network.Requests {
+	class ContactListRequest : PacketOut {
+		/// <summary>
+		/// Header-only packet with zero body length.
+		/// </summary>
+		public ContactListRequest() : base(RequestPacketCodes.GetContactListRequest, 0) {
+		}
+	}
+}

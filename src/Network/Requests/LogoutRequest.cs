@@ -1,0 +1,9 @@
+namespace Client.Network.Requests {
+	class LogoutRequest : PacketOut {
+		/// <summary>
+		/// Header-only packet with zero body length.
+		/// </summary>
+		public LogoutRequest() : base(RequestPacketCodes.LogoutRequest, 0) {
+		}
+	}
+}

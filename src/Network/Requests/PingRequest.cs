@@ -1,0 +1,9 @@
+namespace Client.Network.Requests {
+	class PingRequest : PacketOut {
+		/// <summary>
+		/// Header-only packet with zero body length.
+		/// </summary>
+		public PingRequest() : base(RequestPacketCodes.PingRequestCode, 0) {
+		}
+	}
+}
