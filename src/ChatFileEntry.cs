@@ -1,6 +1,4 @@
 using System;
-using Norlarix.Program;
-using Norlarix;
 
 namespace Client
 {

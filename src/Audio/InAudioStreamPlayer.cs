@@ -136,15 +136,15 @@ namespace Client.Audio
 
                         int sampleRateValue = 0;
                         int channelsValue = 0;
-                        ret = Codec.AudioDecodingStreamGet(varStreamNumber, Codec.StreamParameters.SamplingRate, ref sampleRateValue);
+                        ret = Codec.AudioDecodingStreamGet(varStreamNumber, Codec.StreamParameters.SamplingRate, out sampleRateValue);
                         if (ret != Codec.CodecResults.Success)
                             throw new Exception("Failed to open audio decoding stream. SamplingRate");
 
-                        ret = Codec.AudioDecodingStreamGet(varStreamNumber, Codec.StreamParameters.Channels, ref channelsValue);
+                        ret = Codec.AudioDecodingStreamGet(varStreamNumber, Codec.StreamParameters.Channels, out channelsValue);
                         if (ret != Codec.CodecResults.Success)
                             throw new Exception("Failed to open audio decoding stream. Channels");
                         
-                        ret = Codec.AudioDecodingStreamGet(varStreamNumber, Codec.StreamParameters.PCMBufferSize, ref varBufferSize);
+                        ret = Codec.AudioDecodingStreamGet(varStreamNumber, Codec.StreamParameters.PCMBufferSize, out varBufferSize);
                         if (ret != Codec.CodecResults.Success)
                             throw new Exception("Failed to open audio decoding stream. PCMBufferSize");
 
@@ -175,7 +175,7 @@ namespace Client.Audio
                     while (true)
                     {
                         bytesReturned = 0;
-                        ret = Codec.PopPCMFrame(varStreamNumber, varSample, ref bytesReturned);
+                        ret = Codec.PopPCMFrame(varStreamNumber, varSample, out bytesReturned);
 
                         if (ret != Codec.CodecResults.Success)
                             break;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Client.Network;
 using System.Runtime.InteropServices;
-using _Norlarix;
 using Client.Tools;
 
 namespace Client.History
@@ -119,7 +118,7 @@ namespace Client.History
             if (code != Codec.CodecResults.Success)
                 return false;
             
-            code = Codec.PopVideoFrameInfo(streamno, ref keyframe, ref granulepos);
+            code = Codec.PopVideoFrameInfo(streamno, out keyframe, out granulepos);
 
             return code == Codec.CodecResults.Success; 
         }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Xml;
 using Client.Tools;
 using System.Reflection;
-using _Norlarix;
 using Client.Network;
 
 namespace Client.History

@@ -42,6 +42,8 @@ namespace Client.Network
 
         Ping = 23,
 
+        InitStream = 24,
+
         /// <summary>
         /// 0xFF is the largest byte value and is kept apart from the real codes to mark an unknown
         /// or unset code.

@@ -214,7 +214,7 @@ namespace Client.Network
         private IPAddress varAddress = null;
         private ushort varPort = ushort.MaxValue;
         private uint varStreamID = uint.MaxValue;
-        private OggStreamNetworkConnectionStates varState = OggStreamNetworkConnectionStates.Idle;
+        private OggStreamNetworkConnectionStates varState = OggStreamNetworkConnectionStates.Disconnected;
         private Object varLocker = new Object();
         private IEncryptedSession varSession = null;    //session instance
         private byte[] varXORSymmetricKey = null;       //XOR shared symmetric key
@@ -339,7 +339,7 @@ namespace Client.Network
         {
             lock (varLocker)
             {
-                if (varState == OggStreamNetworkConnectionStates.Idle)
+                if (varState == OggStreamNetworkConnectionStates.Disconnected)
                 {
                     return;
                 }
@@ -439,7 +439,7 @@ namespace Client.Network
             {
                 lock (varLocker)
                 {
-                    if (varState == OggStreamNetworkConnectionStates.Idle)
+                    if (varState == OggStreamNetworkConnectionStates.Disconnected)
                     {
                         return; //state destroyed
                     }

@@ -11,40 +11,6 @@ using Client.Network.Responses;
 
 namespace Client.Network
 {
-    public class OnConnectArg : EventArgs
-    {
-        public bool Success { get; private set; }
-        public string Message { get; private set; }
-
-        public OnConnectArg(bool success, string msg)
-        {
-            Success = success;
-            Message = msg;
-        }
-    }
-
-    public class OnDisconnectArg : EventArgs
-    {
-        public string Message { get; private set; }
-
-        public OnDisconnectArg(string msg)
-        {
-            Message = msg;
-        }
-    }
-
-    public class OnReceiveArg : EventArgs
-    {
-        public byte[] Buffer { get; private set; }
-        public IEncryptedSession Session { get; private set; }
-
-        public OnReceiveArg(byte[] recvbuffer, IEncryptedSession session)
-        {
-            Buffer = recvbuffer;
-            Session = session;
-        }
-    }
-
     class SecuredNetworkConnection
     {  
         public delegate void OnConnectEventHandler(SecuredNetworkConnection sender, OnConnectArg arg);

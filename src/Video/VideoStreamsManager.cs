@@ -168,7 +168,7 @@ namespace Client.Video
             varVideoCapture = new VideoCapture(deviceindex, fps, width, height);
             varVideoCapture.SampleGrabbed += OnSampleGrabbed;
 
-            Codec.CodecResults result = Codec.OpenVideoEncodingStream(ref varEncoderNo, width, height, 64000, quality, fps);
+            Codec.CodecResults result = Codec.OpenVideoEncodingStream(out varEncoderNo, width, height, 64000, quality, fps);
             if (result != Codec.CodecResults.Success) throw new Exception(result.ToString());
 
             int bodylength = 0;
@@ -186,7 +186,7 @@ namespace Client.Video
             {
                 bodylength = 0;
                 splength = 0;
-                result = Codec.GetEncodedVideoPage(varEncoderNo, IntPtr.Zero, ref bodylength, ref splength, ref iskeyframe);
+                result = Codec.GetEncodedVideoPage(varEncoderNo, IntPtr.Zero, out bodylength, out splength, out iskeyframe);
                 if (result != Codec.CodecResults.BufferTooSmall)
                 {
                     // Capture has already been created and subscribed, so it is torn down before
@@ -196,7 +196,7 @@ namespace Client.Video
                 }
 
                 EncodedPage spspacket = new EncodedPage(bodylength, splength);
-                result = Codec.GetEncodedVideoPage(varEncoderNo, spspacket.Data, ref bodylength, ref splength, ref iskeyframe);
+                result = Codec.GetEncodedVideoPage(varEncoderNo, spspacket.Data, out bodylength, out splength, out iskeyframe);
                 if (result != Codec.CodecResults.Success)
                 {
                     Dispose();
@@ -332,12 +332,12 @@ namespace Client.Video
             {
                 bodylength = 0;
                 splength = 0;
-                result = Codec.GetEncodedVideoPage(varEncoderNo, IntPtr.Zero, ref bodylength, ref splength, ref iskeyframe);
+                result = Codec.GetEncodedVideoPage(varEncoderNo, IntPtr.Zero, out bodylength, out splength, out iskeyframe);
                 if (result == Codec.CodecResults.SourceBufferIsEmpty) break;
                 if (result != Codec.CodecResults.BufferTooSmall) throw new Exception("Video Encoder Error. GetEncodedVideoPage returns " + result.ToString() + ". BufferTooSmall or SourceBufferIsEmpty expected.");
 
                 EncodedPage epack = new EncodedPage(bodylength, splength);
-                result = Codec.GetEncodedVideoPage(varEncoderNo, epack.Data, ref bodylength, ref splength, ref iskeyframe);
+                result = Codec.GetEncodedVideoPage(varEncoderNo, epack.Data, out bodylength, out splength, out iskeyframe);
                 if (result != Codec.CodecResults.Success) throw new Exception("Video Encoder Error. GetEncodedVideoPage returns " + result.ToString() + ". Succcess expected.");
 
                 byte[] array = new byte[epack.BodyLength + epack.HeaderLength];
@@ -431,6 +431,44 @@ namespace Client.Video
             varPages = pages;
             varFrameNumber = frameno;
             varIsKeyFrame = keyframe;
+        }
+    }
+
+    /// <summary>
+    /// One Ogg page in unmanaged memory: the header followed by the body. Dispose frees it.
+    /// </summary>
+    class EncodedPage
+    {
+        IntPtr varData;
+        int varHeaderLength;
+        int varBodyLength;
+
+        public EncodedPage(int headerLength, int bodyLength)
+        {
+            varHeaderLength = headerLength;
+            varBodyLength = bodyLength;
+            varData = Marshal.AllocCoTaskMem(headerLength + bodyLength);
+        }
+
+        public IntPtr Data
+        {
+            get { return varData; }
+        }
+
+        public int HeaderLength
+        {
+            get { return varHeaderLength; }
+        }
+
+        public int BodyLength
+        {
+            get { return varBodyLength; }
+        }
+
+        public void Dispose()
+        {
+            Marshal.FreeCoTaskMem(varData);
+            varData = IntPtr.Zero;
         }
     }
 }

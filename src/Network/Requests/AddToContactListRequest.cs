@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class AddToContactListRequest : PacketOut {
 		public AddToContactListRequest(uint id, string message)
-				: base(RequestPacketCodes.AddToContactListRequest, 0) {
+				: base(RequestPacketCodes.AddToContactList, 0) {
 			// Body: 4-byte contact id then length-prefixed message.
 			WriteInt(id);
 			WritePascalString(message);

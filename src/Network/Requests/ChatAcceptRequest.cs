@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class ChatAcceptRequest : PacketOut {
 		public ChatAcceptRequest(uint id)
-				: base(RequestPacketCodes.ChatAcceptRequest, 0) {
+				: base(RequestPacketCodes.ChatAccept, 0) {
 			// Body is a 4-byte id; header is rewritten with length 4.
 			WriteInt(id);
 			Seek(0, System.IO.SeekOrigin.Begin);

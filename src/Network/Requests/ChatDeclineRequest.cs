@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class ChatDeclineRequest : PacketOut {
 		public ChatDeclineRequest(uint id)
-				: base(RequestPacketCodes.ChatDeclineRequest, 0) {
+				: base(RequestPacketCodes.ChatDecline, 0) {
 			// Body is a 4-byte id; header is rewritten with length 4.
 			WriteInt(id);
 			Seek(0, System.IO.SeekOrigin.Begin);

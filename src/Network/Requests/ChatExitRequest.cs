@@ -3,7 +3,7 @@ namespace Client.Network.Requests {
 		/// <summary>
 		/// Header-only packet with zero body length.
 		/// </summary>
-		public ChatExitRequest() : base(RequestPacketCodes.ChatExitRequest, 0) {
+		public ChatExitRequest() : base(RequestPacketCodes.ChatExit, 0) {
 		}
 	}
 }

@@ -3,7 +3,7 @@ namespace Client.Network.Requests {
 		/// <summary>
 		/// Header-only packet with zero body length.
 		/// </summary>
-		public ChatGetListRequest() : base(RequestPacketCodes.ChatGetUsersRequest, 0) {
+		public ChatGetListRequest() : base(RequestPacketCodes.ChatGetList, 0) {
 		}
 	}
 }

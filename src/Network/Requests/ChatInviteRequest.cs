@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class ChatInviteRequest : PacketOut {
 		public ChatInviteRequest(uint id)
-				: base(RequestPacketCodes.ChatInviteRequest, 0) {
+				: base(RequestPacketCodes.ChatInvite, 0) {
 			// Body is a 4-byte id; header is rewritten with length 4.
 			WriteInt(id);
 			Seek(0, System.IO.SeekOrigin.Begin);

@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class ChatMessageRequest : PacketOut {
 		public ChatMessageRequest(uint id, string message)
-				: base(RequestPacketCodes.ChatMessageRequest, 0) {
+				: base(RequestPacketCodes.ChatMessage, 0) {
 			// Body: 4-byte id then length-prefixed message text.
 			WriteInt(id);
 			WritePascalString(message);

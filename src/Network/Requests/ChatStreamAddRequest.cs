@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class ChatStreamAddRequest : PacketOut {
 		public ChatStreamAddRequest(StreamTypes type)
-				: base(RequestPacketCodes.ChatAddStreamRequest, 0) {
+				: base(RequestPacketCodes.ChatStreamAdd, 0) {
 			// The stream type is sent as a 4-byte value.
 			WriteInt((uint)type);
 			Seek(0, System.IO.SeekOrigin.Begin);

@@ -4,7 +4,7 @@ namespace Client.Network.Requests {
 		/// Header-only packet with zero body length.
 		/// </summary>
 		public ChatStreamGetListRequest()
-				: base(RequestPacketCodes.ChatGetStreamsRequest, 0) {
+				: base(RequestPacketCodes.ChatStreamsGetList, 0) {
 		}
 	}
 }

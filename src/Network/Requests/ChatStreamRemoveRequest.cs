@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class ChatStreamRemoveRequest : PacketOut {
 		public ChatStreamRemoveRequest(StreamTypes type)
-				: base(RequestPacketCodes.ChatRemoveStreamRequest, 0) {
+				: base(RequestPacketCodes.ChatStreamRemove, 0) {
 			// The stream type is sent as a 4-byte value.
 			WriteInt((uint)type);
 			Seek(0, System.IO.SeekOrigin.Begin);

@@ -3,7 +3,7 @@ namespace Client.Network.Requests {
 		/// <summary>
 		/// Header-only packet with zero body length.
 		/// </summary>
-		public ContactListRequest() : base(RequestPacketCodes.GetContactListRequest, 0) {
+		public ContactListRequest() : base(RequestPacketCodes.ContactList, 0) {
 		}
 	}
 }

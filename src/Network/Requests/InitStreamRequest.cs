@@ -3,7 +3,7 @@ namespace Client.Network.Requests {
 		public InitStreamRequest(
 				ClientType client,
 				uint providerid, ulong chatid, uint streamid, StreamTypes type)
-				: base(RequestPacketCodes.InitStreamRequestCode, 0) {
+				: base(RequestPacketCodes.InitStream, 0) {
 			// Layout varies by role: readers add their own user id after the client type,
 			// providers add the stream id after the chat id.
 			WriteInt((uint)client);

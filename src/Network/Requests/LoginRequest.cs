@@ -11,7 +11,7 @@ namespace Client.Network.Requests {
 		/// Writes a zero-length header now; the real body is appended in Encrypt.
 		/// </summary>
 		public LoginRequest(string username, byte[] password)
-				: base(RequestPacketCodes.LoginRequest, 0) {
+				: base(RequestPacketCodes.Login, 0) {
 			varUserName = username;
 			varPassword = password;
 		}

@@ -3,7 +3,7 @@ namespace Client.Network.Requests {
 		/// <summary>
 		/// Header-only packet with zero body length.
 		/// </summary>
-		public LogoutRequest() : base(RequestPacketCodes.LogoutRequest, 0) {
+		public LogoutRequest() : base(RequestPacketCodes.Logout, 0) {
 		}
 	}
 }

@@ -4,7 +4,7 @@ namespace Client.Network.Requests {
 		/// Both arguments are ignored; only a zero-length header is sent.
 		/// </summary>
 		public MessageTypeRequest(uint userid, string message)
-				: base(RequestPacketCodes.MessageTyping, 0) {
+				: base(RequestPacketCodes.MessageType, 0) {
 		}
 	}
 }

@@ -5,7 +5,7 @@ using Client.Network.Sessions;
 namespace Client.Network.Requests {
 	class OKSignatureRequest : PacketOut {
 		public OKSignatureRequest(IEncryptedSession session)
-				: base(RequestPacketCodes.OKMessageSign) {
+				: base(RequestPacketCodes.OKSignature) {
 			// The header can only be written once the encrypted length is known, so the base
 			// constructor without a length is used.
 			byte[] encrypted = session.Encrypt(Encoding.Unicode.GetBytes(App.Version));

@@ -3,7 +3,7 @@ namespace Client.Network.Requests {
 		/// <summary>
 		/// Header-only packet with zero body length.
 		/// </summary>
-		public PingRequest() : base(RequestPacketCodes.PingRequestCode, 0) {
+		public PingRequest() : base(RequestPacketCodes.Ping, 0) {
 		}
 	}
 }

@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class RemoveContactRequest : PacketOut {
 		public RemoveContactRequest(uint id)
-				: base(RequestPacketCodes.RemoveContactRequest, 0) {
+				: base(RequestPacketCodes.RemoveContact, 0) {
 			// Body is a 4-byte id; header is rewritten with length 4.
 			WriteInt(id);
 			Seek(0, System.IO.SeekOrigin.Begin);

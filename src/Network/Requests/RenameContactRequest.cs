@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class RenameContactRequest : PacketOut {
 		public RenameContactRequest(uint id, string name)
-				: base(RequestPacketCodes.RenameContactRequest, 0) {
+				: base(RequestPacketCodes.RenameContact, 0) {
 			// Body: 4-byte id then length-prefixed new name.
 			WriteInt(id);
 			WritePascalString(name);

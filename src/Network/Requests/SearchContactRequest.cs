@@ -1,7 +1,7 @@
 namespace Client.Network.Requests {
 	class SearchContactRequest : PacketOut {
 		public SearchContactRequest(string name)
-				: base(RequestPacketCodes.ContactSearchRequest, 0) {
+				: base(RequestPacketCodes.SearchContact, 0) {
 			// Body is appended after a placeholder header that is then rewritten with the real
 			// length.
 			WritePascalString(name);

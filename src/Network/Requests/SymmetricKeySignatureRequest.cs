@@ -4,7 +4,7 @@ namespace Client.Network.Requests {
 	/// </summary>
 	class SymmetricKeySignatureRequest : PacketOut {
 		public SymmetricKeySignatureRequest(byte[] symmetrickey)
-				: base(RequestPacketCodes.SimmetricKeySign, (ushort)symmetrickey.Length) {
+				: base(RequestPacketCodes.SymmetricKeySignature, (ushort)symmetrickey.Length) {
 			Write(symmetrickey, 0, symmetrickey.Length);
 		}
 	}

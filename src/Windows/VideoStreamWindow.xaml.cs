@@ -14,6 +14,7 @@ using Client.Network;
 using Client.Video;
 using Client.History;
 using Client.Settings;
+using Client.Tools;
 
 namespace Client {
 	/// <summary>
@@ -167,17 +168,17 @@ namespace Client {
 						Codec.CodecResults res =
 							Codec.OpenVideoDecodingStream(
 							ref varStreamNumber, 2, varHeaders, varHeaderLengths, varBodyLengths);
-						if(res != Codec.CodecResults.NoError) {
+						if(res != Codec.CodecResults.Success) {
 							// Failed to open video stream
 							throw new Exception("Failed to open video decoding stream.");
 						}
 
 						res = Codec.VideoDecodingStreamGet(
-							varStreamNumber, Codec.StreamParameters.VideoWidth, ref varVideoWidth);
-						if(res != Codec.CodecResults.NoError) throw new Exception("Failed to open video decoding stream.");
+							varStreamNumber, Codec.StreamParameters.VideoWidth, out varVideoWidth);
+						if(res != Codec.CodecResults.Success) throw new Exception("Failed to open video decoding stream.");
 						res = Codec.VideoDecodingStreamGet(
-							varStreamNumber, Codec.StreamParameters.VideoHeight, ref varVideoHeight);
-						if(res != Codec.CodecResults.NoError) throw new Exception("Failed to open video decoding stream.");
+							varStreamNumber, Codec.StreamParameters.VideoHeight, out varVideoHeight);
+						if(res != Codec.CodecResults.Success) throw new Exception("Failed to open video decoding stream.");
 						// The frame size is checked before allocation so width*height*3 cannot
 						// overflow int.
 						if(varVideoWidth <= 0 || varVideoHeight <= 0 ||
@@ -208,12 +209,12 @@ namespace Client {
 
 					Codec.CodecResults res = Codec.PushEncodedBuffer(
 						varStreamNumber, arg.Data, arg.HeaderLength, arg.BodyLength);
-					if(res != Codec.CodecResults.NoError) throw new Exception("PushEncodedBuffer failed.");
+					if(res != Codec.CodecResults.Success) throw new Exception("PushEncodedBuffer failed.");
 
 					bool isKeyFrame = false;
 					ulong decodedInTime = 0;
-					res = Codec.PopRGBFrame(varStreamNumber, varOutHandle, ref isKeyFrame, ref decodedInTime);
-					if(res == Codec.CodecResults.NoError) {
+					res = Codec.PopRGBFrame(varStreamNumber, varOutHandle, out isKeyFrame, out decodedInTime);
+					if(res == Codec.CodecResults.Success) {
 						// Frames are not shown until a key frame arrives, since earlier frames
 						// have no reference to decode against.
 						varKeyFrameReceived |= isKeyFrame;

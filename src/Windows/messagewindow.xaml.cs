@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Client.Controls;
-using Norlarix.Program;
 
 namespace Client
 {
