@@ -1,5 +1,5 @@
 namespace Client {
-    public class LoginWindow : Client.Controls.SkinnedWindow, System.Windows.Markup.IComponentConnector {
+    public partial class LoginWindow : Client.Controls.SkinnedWindow, System.Windows.Markup.IComponentConnector {
         private bool varLoggedIn;
         private bool varLoggingIn;
         private ContactsWindow varContacts;
@@ -14,18 +14,6 @@ namespace Client {
         public Client.Network.OnNetworkNotify OnLoginError;
         public Client.Network.OnNetworkNotify OnVersionOK;
         public Client.Network.OnNetworkNotify OnVersionWrong;
-        internal System.Windows.Controls.Button buttonCancel;
-        internal System.Windows.Controls.Button buttonOK;
-        internal System.Windows.Controls.Label labelUserName;
-        internal System.Windows.Controls.Label labelPassword;
-        internal System.Windows.Controls.TextBox textBoxUserName;
-        internal System.Windows.Controls.PasswordBox passwordBox;
-        internal System.Windows.Controls.Primitives.StatusBar statusBar;
-        internal System.Windows.Controls.Primitives.StatusBarItem itemStatus;
-        internal System.Windows.Controls.CheckBox checkBoxSaveUserName;
-        internal System.Windows.Controls.CheckBox checkBoxSavePassword;
-        internal System.Windows.Controls.CheckBox checkBoxAutoLogin;
-        private bool _contentLoaded;
 
         public LoginWindow(ContactsWindow contacts) {
             this.InitializeComponent();
@@ -223,104 +211,6 @@ namespace Client {
                 return;
             }
             this.varChanged = true;
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        public void InitializeComponent() {
-            if (this._contentLoaded) {
-                return;
-            }
-            this._contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Norlarix;component/windows/loginwindow.xaml", System.UriKind.Relative);
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler) {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target) {
-            switch (connectionId) {
-            case 1:
-                this.buttonCancel = ((System.Windows.Controls.Button)(target));
-                
-                #line 43 "..\..\Windows\LoginWindow.xaml"
-                this.buttonCancel.Click += new System.Windows.RoutedEventHandler(this.buttonCancel_Click);
-                
-                #line default
-                #line hidden
-                return;
-            case 2:
-                this.buttonOK = ((System.Windows.Controls.Button)(target));
-                
-                #line 44 "..\..\Windows\LoginWindow.xaml"
-                this.buttonOK.Click += new System.Windows.RoutedEventHandler(this.buttonOK_Click);
-                
-                #line default
-                #line hidden
-                return;
-            case 3:
-                this.labelUserName = ((System.Windows.Controls.Label)(target));
-                return;
-            case 4:
-                this.labelPassword = ((System.Windows.Controls.Label)(target));
-                return;
-            case 5:
-                this.textBoxUserName = ((System.Windows.Controls.TextBox)(target));
-                return;
-            case 6:
-                this.passwordBox = ((System.Windows.Controls.PasswordBox)(target));
-                
-                #line 59 "..\..\Windows\LoginWindow.xaml"
-                this.passwordBox.PasswordChanged += new System.Windows.RoutedEventHandler(this.passwordBox_PasswordChanged);
-                
-                #line default
-                #line hidden
-                return;
-            case 7:
-                this.statusBar = ((System.Windows.Controls.Primitives.StatusBar)(target));
-                return;
-            case 8:
-                this.itemStatus = ((System.Windows.Controls.Primitives.StatusBarItem)(target));
-                return;
-            case 9:
-                this.checkBoxSaveUserName = ((System.Windows.Controls.CheckBox)(target));
-                
-                #line 63 "..\..\Windows\LoginWindow.xaml"
-                this.checkBoxSaveUserName.Checked += new System.Windows.RoutedEventHandler(this.checkBoxSaveUserName_Checked);
-                
-                #line default
-                #line hidden
-                
-                #line 63 "..\..\Windows\LoginWindow.xaml"
-                this.checkBoxSaveUserName.Unchecked += new System.Windows.RoutedEventHandler(this.checkBoxSaveUserName_Checked);
-                
-                #line default
-                #line hidden
-                return;
-            case 10:
-                this.checkBoxSavePassword = ((System.Windows.Controls.CheckBox)(target));
-                
-                #line 64 "..\..\Windows\LoginWindow.xaml"
-                this.checkBoxSavePassword.Checked += new System.Windows.RoutedEventHandler(this.checkBoxSavePassword_Checked);
-                
-                #line default
-                #line hidden
-                
-                #line 64 "..\..\Windows\LoginWindow.xaml"
-                this.checkBoxSavePassword.Unchecked += new System.Windows.RoutedEventHandler(this.checkBoxSavePassword_Checked);
-                
-                #line default
-                #line hidden
-                return;
-            case 11:
-                this.checkBoxAutoLogin = ((System.Windows.Controls.CheckBox)(target));
-                return;
-            }
-            this._contentLoaded = true;
         }
     }
 }
