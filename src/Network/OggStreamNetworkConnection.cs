@@ -393,7 +393,7 @@ namespace Client.Network
         #endregion
 
         #region Callbacks
-        //On socket connected [State: AsyncCallback] Note: no need in real exceptions/error handling
+        //On socket connected [State: AsyncCallback]; a failed connect goes to Disconnect
         private void ConnectCallback(IAsyncResult result)
         {
             Socket client = result.AsyncState as Socket;
@@ -405,6 +405,12 @@ namespace Client.Network
             catch (Exception e)
             {
                 SimpleLogger.WriteException(MethodBase.GetCurrentMethod(), e);
+            }
+
+            if (!client.Connected)
+            {
+                Disconnect(client);
+                return;
             }
 
             lock (varLocker)

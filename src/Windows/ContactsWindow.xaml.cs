@@ -228,7 +228,6 @@ namespace Client
                     return;
 
                 int index = varContacts.IndexOf(contact);
-                varContacts[index] = contact;
 
                 // Name has changed?
                 if (contact.Name != response.Name)
@@ -272,6 +271,7 @@ namespace Client
                 }
 
                 contact.StatusCode = response.StatusCode;
+                varContacts[index] = contact;
             }
             catch (Exception e)
             {
@@ -503,9 +503,9 @@ namespace Client
                     // notice is raised, though the sound still plays.
                     varChatWindow.Message(response, out name);
 
-                    AudioStreamsManager.PlaySoundIfEnabled(AlertCodes.InstantMessage);
+                    AudioStreamsManager.PlaySoundIfEnabled(AlertCodes.Message);
                     if (name != "")
-                        ClientSettings.Alerts.AddNoticeIfEnabled(varNotices, AlertCodes.InstantMessage, "[" + name + "] " + response.Message);
+                        ClientSettings.Alerts.AddNoticeIfEnabled(varNotices, AlertCodes.Message, "[" + name + "] " + response.Message);
                 }
             }
             catch (Exception e)
