@@ -107,13 +107,13 @@ namespace Client
             if (varUserName == "")
             {
                 if (showtime)
-                    return "[" + varTime.ToString("hh:mm:ss") + "] " + varMessage + "\r\n";
+                    return "[" + varTime.ToString("HH:mm:ss") + "] " + varMessage + "\r\n";
                 else
                     return varMessage + "\r\n";
             }
 
             if (showtime)
-                return "[" + varTime.ToString("hh:mm:ss") + "] [" + varUserName + "]: " + varMessage + "\r\n";
+                return "[" + varTime.ToString("HH:mm:ss") + "] [" + varUserName + "]: " + varMessage + "\r\n";
             else
                 return "[" + varUserName + "]: " + varMessage + "\r\n";
         }

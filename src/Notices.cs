@@ -70,6 +70,7 @@ namespace Client
         {
             if (varNotices.RemoveAll(x => x.UserID == userid) > 0)
             {
+                varCurrentIndex = Math.Min(varCurrentIndex, varNotices.Count - 1); //stay inside the list, -1 when empty
                 if (varOnCurrentChanged != null)
                 {
                     varOnCurrentChanged(this, new EventArgs());
@@ -82,6 +83,7 @@ namespace Client
         {
             if (varNotices.RemoveAll(x => x.RemoveOnClose) > 0)
             {
+                varCurrentIndex = Math.Min(varCurrentIndex, varNotices.Count - 1);
                 if (varOnCurrentChanged != null)
                 {
                     varOnCurrentChanged(this, new EventArgs());
@@ -138,6 +140,7 @@ namespace Client
         {
             bool containsAnyElements = (varNotices.Count > 0);
             varNotices.Clear();
+            varCurrentIndex = -1;
             if (varOnCurrentChanged != null)
             {
                 if (containsAnyElements)

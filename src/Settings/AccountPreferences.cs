@@ -94,9 +94,8 @@ namespace Client.Settings
             set
             {
                 varSaveUserName = value;
-                // Clearing sets an empty array, not null, unlike the constructors. Code that reads
-                // UserName must handle both cases.
-                if (!varSaveUserName) varUserName = new byte[0];
+                // Clearing sets null, as the constructors do.
+                if (!varSaveUserName) varUserName = null;
                 // The key in Info is dropped only when nothing saved still needs it.
                 if (!varSaveUserName && !varSavePassword) varInfo = new byte[0];
             }
@@ -107,7 +106,7 @@ namespace Client.Settings
             set
             {
                 varSavePassword = value;
-                if (!varSavePassword) varPassword = new byte[0];
+                if (!varSavePassword) varPassword = null;
                 if (!varSaveUserName && !varSavePassword) varInfo = new byte[0];
             }
         }

@@ -187,7 +187,7 @@ namespace Client
                     KeyValuePair<int, int> kvp = varAudioQualityMap.FirstOrDefault(x => x.Value == ClientSettings.Audio.Quality);
 
                     tempIndex = 2; // Index of the Average/Default value.
-                    if (!kvp.Equals(default(KeyValuePair<int, int>)))
+                    if (varAudioQualityMap.ContainsValue(ClientSettings.Audio.Quality))
                     {
                         tempIndex = kvp.Key;
                     }
