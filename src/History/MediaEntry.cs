@@ -41,8 +41,10 @@ namespace Client.History
             varFromUser = user;
             varFileName = filename;
 
+            // FileShare.Delete lets the history window delete the file while an entry read for an
+            // earlier load of its list, and not yet collected, still holds it open.
             varFile = new FileStream(HistoryManager.GetHistoryPath() + "\\" + varFileName,
-                                    FileMode.Open, FileAccess.Read);
+                                    FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete);
 
             // 65535 bytes covers the largest possible page: 27 + 255 header bytes plus 255 * 255
             // body bytes is 65307.

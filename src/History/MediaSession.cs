@@ -228,6 +228,16 @@ namespace Client.History
                 return varEntries;
             }
         }
+        /// <summary>
+        /// Name of the index file, without the folder path.
+        /// </summary>
+        public string FileName
+        {
+            get
+            {
+                return varFileName;
+            }
+        }
         public string SessionName
         {
             get

@@ -482,11 +482,53 @@ namespace Client {
 		}
 
 		private void menuItemDeleteSelectedSessions_Click(object sender, RoutedEventArgs e) {
-			
+			try{
+				if(this.listViewSessions.SelectedItem == null) {
+					return;
+				}
+
+				this.listViewEntries.Items.Clear();
+				foreach(object item in this.listViewSessions.SelectedItems) {
+					DeleteSession(item as MediaSession);
+				}
+				LoadSessions();
+			} catch(Exception ex) {
+				SimpleLogger.WriteException(MethodInfo.GetCurrentMethod(), ex);
+			}
 		}
 
 		private void menuItemDeleteAllSessions_Click(object sender, RoutedEventArgs e) {
-			
+			try{
+				if(this.listViewSessions.Items.Count == 0) {
+					return;
+				}
+
+				if(!MessageWindow.Show("Do you really want to delete all recorded sessions?", true, this)) {
+					return;
+				}
+
+				this.listViewEntries.Items.Clear();
+				foreach(MediaSession session in this.listViewSessions.Items) {
+					DeleteSession(session);
+				}
+			} catch(Exception ex) {
+				SimpleLogger.WriteException(MethodInfo.GetCurrentMethod(), ex);
+			} finally{
+				// Reloaded even after a failed delete so the list shows which sessions remain.
+				LoadSessions();
+			}
+		}
+
+		/// <summary>
+		/// Deletes the entries' data files, then the index. An entry read for the list keeps its
+		/// data file open, and Windows refuses to delete an open file, so each is closed first.
+		/// </summary>
+		private void DeleteSession(MediaSession session) {
+			foreach(MediaEntry entry in session.Entries) {
+				entry.Close();
+				File.Delete(GetHistoryPath() + entry.FileName);
+			}
+			File.Delete(GetHistoryPath() + session.FileName);
 		}
 		
 		private void varSessionTimer_Tick(object sender, EventArgs e) {
@@ -502,9 +544,13 @@ namespace Client {
                 while(varPlaybackWindows.Count > 0) {
                     varPlaybackWindows[0].Close();
                 }
-				while(varAudioPlaybacks.Count > 0) {
-					varAudioPlaybacks[0].StopPlayback();
+				// A player leaves the list only through a dispatcher callback, which cannot run
+				// while this handler holds the UI thread, so each is stopped once and the list
+				// cleared here.
+				foreach(AudioStreamPlayback playback in varAudioPlaybacks) {
+					playback.StopPlayback();
 				}
+				varAudioPlaybacks.Clear();
 				varSessionTimer.Stop();
 				varIsSessionPlaying = false;
 				SwitchButtons();
@@ -652,9 +698,10 @@ namespace Client {
 					while(varPlaybackWindows.Count > 0) {
 						varPlaybackWindows[0].Close();
 					}
-					while(varAudioPlaybacks.Count > 0) {
-						varAudioPlaybacks[0].StopPlayback();
+					foreach(AudioStreamPlayback playback in varAudioPlaybacks) {
+						playback.StopPlayback();
 					}
+					varAudioPlaybacks.Clear();
 					varSessionTimer.Stop();
 					varIsSessionPlaying = false;
 					SwitchButtons();
