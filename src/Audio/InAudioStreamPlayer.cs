@@ -126,7 +126,7 @@ namespace Client.Audio
                     if (varPacketNumber == 2)
                     {
                         Codec.CodecResults ret = Codec.OpenAudioDecodingStream(
-                            ref varStreamNumber,
+                            out varStreamNumber,
                             2,
                             varHeaders,
                             varHeaderLengths,

@@ -167,7 +167,7 @@ namespace Client {
 					if(varPacketNumber == 2) {
 						Codec.CodecResults res =
 							Codec.OpenVideoDecodingStream(
-							ref varStreamNumber, 2, varHeaders, varHeaderLengths, varBodyLengths);
+							out varStreamNumber, 2, varHeaders, varHeaderLengths, varBodyLengths);
 						if(res != Codec.CodecResults.Success) {
 							// Failed to open video stream
 							throw new Exception("Failed to open video decoding stream.");
