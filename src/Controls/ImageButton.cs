@@ -1,14 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 
-// The default style of ImageButton lives in Themes/Generic.xaml of this assembly.
-[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
-
 namespace Client.Controls
 {
     /// <summary>
     /// Button that carries three image paths as dependency properties (normal, hover, pressed),
-    /// shown by the template of its default style.
+    /// shown by the template of its style in Themes/Generic.xaml, which App.xaml merges.
     /// </summary>
     public class ImageButton : Button
     {

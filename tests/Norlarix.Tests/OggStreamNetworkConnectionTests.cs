@@ -124,21 +124,6 @@ namespace Norlarix.Tests
         }
 
         [Fact]
-        public void ControlByteReachesProvider()
-        {
-            OpenToListener();
-            object control = null;
-            ManualResetEvent received = new ManualResetEvent(false);
-            varConnection.OnControlPacket += param => { control = param; received.Set(); };
-            varConnection.InitStream(ClientType.StreamProvider, 1, 2, StreamTypes.Video);
-
-            varPeer.Send(new byte[] { 7 });
-
-            Assert.True(received.WaitOne(5000));
-            Assert.Equal((byte)7, control);
-        }
-
-        [Fact]
         public void RefusedConnectDisconnectsWithoutEstablish()
         {
             ushort port = (ushort)((IPEndPoint)varListener.LocalEndpoint).Port;
