@@ -361,15 +361,17 @@ namespace Client.Video
         /// </summary>
         public void Dispose()
         {
-            if (varVideoCapture != null)
-            {
-                varVideoCapture.Stop();
-                varVideoCapture.Dispose();
-                varVideoCapture = null;
-            }
+            if (varVideoCapture != null) varVideoCapture.Stop();
 
             if (varWaitHandles[1] != null) varWaitHandles[1].Set();
             if (varEncoderThread != null && !varEncoderThread.Join(5000)) throw new Exception("Encoder thread join timeout (5 sec) expired."); 
+
+            // The capture owns the frame buffers still queued for the worker, so it goes after the join.
+            if (varVideoCapture != null)
+            {
+                varVideoCapture.Dispose();
+                varVideoCapture = null;
+            }
 
             if (varWaitHandles[0] != null) varWaitHandles[0].Close();
             if (varWaitHandles[1] != null) varWaitHandles[1].Close();

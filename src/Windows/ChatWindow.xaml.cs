@@ -213,10 +213,9 @@ namespace Client
 
                 bool t = ClientSettings.General.ShowTimeInChatLog;
 
-                // AddMessageToLog also writes to history, so when history saving is on, each
-                // rebuild writes every stored message to the history file again.
+                // Only the visible log is rebuilt: the history file already holds these messages.
                 foreach (ChatMessageEntry item in varMessages)
-                    AddMessageToLog(item, t);
+                    textBoxLog.Text += item.GetMessage(t);
 
                 int l = textBoxLog.LineCount;
                 // On an empty log LineCount can be 1 or less, which makes the index 0 or negative.
@@ -835,10 +834,7 @@ namespace Client
                         }
                         else
                         {
-                            // The caret is placed one past the insertion point. With a
-                            // two-character Environment.NewLine, it lands between the CR and the
-                            // LF.
-                            int l = textBoxMessage.CaretIndex + 1;
+                            int l = textBoxMessage.CaretIndex + Environment.NewLine.Length;
                             textBoxMessage.Text = textBoxMessage.Text.Insert(textBoxMessage.CaretIndex,
                                                                              Environment.NewLine);
                             textBoxMessage.CaretIndex = l;
