@@ -69,6 +69,8 @@ EXPORT int32_t OpenAudioEncodingStream(uint32_t *streamno, int32_t samplerate, i
         return Failed;
     }
     speex_bits_init(&e->bits);
+    /* Speex's wideband quality 0 sends only comfort noise; the app's Low (0) gets its lowest speech. */
+    if (quality == 0) quality = 1;
     speex_encoder_ctl(e->enc, SPEEX_SET_QUALITY, &quality);
     speex_encoder_ctl(e->enc, SPEEX_SET_VAD, &on);
     speex_encoder_ctl(e->enc, SPEEX_SET_SAMPLING_RATE, &rate);

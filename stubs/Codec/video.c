@@ -1,5 +1,5 @@
 /* Stands in for the native Codec.dll, which is not in the repository: the video streams, Theora
- * in Ogg. Frames come and go as BGR24, 3 bytes a pixel, rows bottom-up. */
+ * in Ogg. Frames are BGR24, 3 bytes a pixel, rows bottom-up going in and top-down coming out. */
 #include <stdlib.h>
 #include <string.h>
 #include <theora/theoraenc.h>
@@ -68,7 +68,7 @@ static void ycbcr_to_bgr(th_ycbcr_buffer yuv, const th_info *info, unsigned char
         const unsigned char *luma = yuv[0].data + fy * yuv[0].stride;
         const unsigned char *cb = yuv[1].data + (fy >> yshift) * yuv[1].stride;
         const unsigned char *cr = yuv[2].data + (fy >> yshift) * yuv[2].stride;
-        unsigned char *p = bgr + (size_t)(h - 1 - y) * w * 3;
+        unsigned char *p = bgr + (size_t)y * w * 3;
         for (int x = 0; x < w; x++, p += 3) {
             int fx = x + info->pic_x;
             int c = 298 * (luma[fx] - 16), d = cb[fx >> xshift] - 128, e = cr[fx >> xshift] - 128;
