@@ -299,6 +299,7 @@ namespace NorlarixServer
             SendTo(id, Packet.Make(ResponsePacketCodes.AddToContactsResult, me, new byte[] { (byte)(accept ? 1 : 0) }));
             if (!accept) return;
 
+            varAddRequests[id].Remove(me);
             varContacts[id][me] = varNames[me];
             varContacts[me][id] = varNames[id];
             SendTo(id, Packet.Make(ResponsePacketCodes.ContactAdded, me, (uint)Status(me), varNames[me]));
@@ -347,7 +348,8 @@ namespace NorlarixServer
         }
 
         /// <summary>
-        /// A user is in one chat at most, so joining another leaves the one it is in.
+        /// A user is in one chat at most: one already in a chat can't join another, and the inviter is
+        /// told so as when inviting a user who is in a chat.
         /// </summary>
         private void ChatAccept(uint me, uint inviter)
         {
@@ -359,7 +361,11 @@ namespace NorlarixServer
             }
             if (chat.Members.Contains(me)) return;
 
-            LeaveChat(me, true);
+            if (varChats.ContainsKey(me))
+            {
+                SendTo(inviter, Packet.Make(ResponsePacketCodes.ActionResult, (uint)ActionResults.ContactAlreadyInChat, "The contact is already in a chat."));
+                return;
+            }
 
             SendTo(me, Packet.Make(ResponsePacketCodes.ActionResult, (uint)ActionResults.ChatAdded, "Chat joined."));
             foreach (uint member in chat.Members)
@@ -434,10 +440,7 @@ namespace NorlarixServer
             SendTo(me, Packet.Make(ResponsePacketCodes.ChatStreamAddInfo, (uint)type, (uint)ticket.Length, ticket, varRelayAddress, (uint)varRelayPort));
 
             foreach (uint member in chat.Members)
-            {
-                if (member != me)
-                    SendTo(member, Packet.Make(ResponsePacketCodes.ChatStreamAdded, me, (uint)type, varRelayAddress, (uint)varRelayPort));
-            }
+                SendTo(member, Packet.Make(ResponsePacketCodes.ChatStreamAdded, me, (uint)type, varRelayAddress, (uint)varRelayPort));
         }
 
         private void ChatStreamRemove(uint me, StreamTypes type)
@@ -456,10 +459,7 @@ namespace NorlarixServer
 
             varRelay.CloseProvider(me, type);
             foreach (uint member in chat.Members)
-            {
-                if (member != me)
-                    SendTo(member, Packet.Make(ResponsePacketCodes.ChatStreamRemoved, me, (uint)type));
-            }
+                SendTo(member, Packet.Make(ResponsePacketCodes.ChatStreamRemoved, me, (uint)type));
         }
 
         /// <summary>
