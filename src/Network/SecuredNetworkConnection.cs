@@ -520,7 +520,7 @@ namespace Client.Network
 
                 if (handler != null)
                 {
-                    handler.BeginInvoke(this, new OnReceiveArg(packet, varSession), null, null);
+                    handler(this, new OnReceiveArg(packet, varSession));
                 }
             }
             else if (State == SecuredNetworkConnectionStates.RetrievingPublicKey)

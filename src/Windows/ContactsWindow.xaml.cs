@@ -805,7 +805,7 @@ namespace Client
                 {
                     // The window's right edge lines up under the Notices menu item. The 18-pixel
                     // shift is a fixed visual offset.
-                    Point pt = menuItemNotices.TranslatePoint(new Point(menuItemNotices.Width, menuItemNotices.Height), this);
+                    Point pt = menuItemNotices.TranslatePoint(new Point(menuItemNotices.ActualWidth, menuItemNotices.ActualHeight), this);
                     pt = this.PointToScreen(pt);
                     varNoticeWindow.Left = pt.X - varNoticeWindow.Width + 18;
                     varNoticeWindow.Top = pt.Y;

@@ -193,6 +193,7 @@ namespace Client {
             }
             catch (System.Exception exception) {
                 Client.Tools.SimpleLogger.WriteException(System.Reflection.MethodBase.GetCurrentMethod(), exception);
+                this.Disconnected(new Client.Network.OnDisconnectArg(exception.Message));
             }
         }
 

@@ -34,7 +34,7 @@ namespace Client {
 		ulong varChatID;
 		ChatWindow varChatWindowRef;
 
-		uint varStreamNumber;
+		uint varStreamNumber = uint.MaxValue;
 		uint varPacketNumber;
 		int varVideoWidth, varVideoHeight;
 		bool varConnectionClosed;
@@ -141,6 +141,7 @@ namespace Client {
 		public void VideoStreamConnection_OnDisconnect(OggStreamNetworkConnection sender, OnDisconnectArg arg) {
 			try {
 				Codec.CloseVideoDecodingStream(varStreamNumber);
+				varStreamNumber = uint.MaxValue;
 				Marshal.FreeCoTaskMem(varOutHandle);
 				varOutHandle = IntPtr.Zero;
 				for(int i = 0; i < 2; i++) {

@@ -89,5 +89,16 @@ namespace Norlarix.Tests
             Assert.Contains(received, p => p.SequenceEqual(ping));
             Assert.Contains(received, p => p.SequenceEqual(list));
         }
+
+        [Fact]
+        public void PacketsInOneSendAreHandledInTheOrderSent()
+        {
+            List<byte[]> sent = Enumerable.Range(0, 200).Select(i => new byte[] { 0, 1,
+                (byte)(i % 2 == 0 ? ResponsePacketCodes.ContactList : ResponsePacketCodes.ServerPing), (byte)i }).ToList();
+
+            varPeer.Send(sent.SelectMany(p => p).ToArray());
+
+            Assert.Equal(sent, WaitFor(sent.Count));
+        }
     }
 }
