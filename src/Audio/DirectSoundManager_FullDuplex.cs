@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
@@ -111,17 +112,7 @@ namespace Client.Audio
         /// </summary>
         public static List<DeviceInformation> EnumDevices()
         {
-            List<DeviceInformation> devices = new List<DeviceInformation>();
-            try
-            {
-                foreach (DeviceInformation d in new DevicesCollection())
-                    devices.Add(d);
-            }
-            catch (Exception ex)
-            {
-                SimpleLogger.WriteException(MethodBase.GetCurrentMethod(), ex);
-            }
-            return devices;
+            return ReadDevices(() => new DevicesCollection());
         }
 
         /// <summary>
@@ -129,10 +120,15 @@ namespace Client.Audio
         /// </summary>
         public static List<DeviceInformation> EnumCaptureDevices()
         {
+            return ReadDevices(() => new CaptureDevicesCollection());
+        }
+
+        private static List<DeviceInformation> ReadDevices(Func<IEnumerable> collection)
+        {
             List<DeviceInformation> devices = new List<DeviceInformation>();
             try
             {
-                foreach (DeviceInformation d in new CaptureDevicesCollection())
+                foreach (DeviceInformation d in collection())
                     devices.Add(d);
             }
             catch (Exception ex)
