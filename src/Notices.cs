@@ -68,9 +68,11 @@ namespace Client
         //Remove all remote client notices [disconnected by reason]
         public void RemoveAllFromUser(uint userid)
         {
+            int removedUpToCurrent = varNotices.Take(varCurrentIndex + 1).Count(x => x.UserID == userid);
             if (varNotices.RemoveAll(x => x.UserID == userid) > 0)
             {
-                varCurrentIndex = Math.Min(varCurrentIndex, varNotices.Count - 1); //stay inside the list, -1 when empty
+                //keep the same notice current; if it went, the one before it (as RemoveCurrent); -1 when empty
+                varCurrentIndex = Math.Min(Math.Max(varCurrentIndex - removedUpToCurrent, 0), varNotices.Count - 1);
                 if (varOnCurrentChanged != null)
                 {
                     varOnCurrentChanged(this, new EventArgs());
@@ -81,9 +83,10 @@ namespace Client
         //Remove all notices that are set up to destroy on close [RemoveOnClose == true]
         public void RemoveAllOnClose()
         {
+            int removedUpToCurrent = varNotices.Take(varCurrentIndex + 1).Count(x => x.RemoveOnClose);
             if (varNotices.RemoveAll(x => x.RemoveOnClose) > 0)
             {
-                varCurrentIndex = Math.Min(varCurrentIndex, varNotices.Count - 1);
+                varCurrentIndex = Math.Min(Math.Max(varCurrentIndex - removedUpToCurrent, 0), varNotices.Count - 1);
                 if (varOnCurrentChanged != null)
                 {
                     varOnCurrentChanged(this, new EventArgs());

@@ -75,6 +75,22 @@ namespace Norlarix.Tests
         }
 
         [Fact]
+        public void RemovingEarlierNoticesKeepsTheSameCurrent()
+        {
+            Notice second = Make(2, "b");
+            Notices list = MakeList(Make(1, "a"), second, Make(2, "c"));
+            list.Next();
+            list.RemoveAllFromUser(1);
+            Assert.Same(second, list.Current);
+
+            Notice kept = Make(4, "e");
+            list = MakeList(new Notice(3, "d", NoticeTypes.Message, null, false, true), kept, Make(5, "f"));
+            list.Next();
+            list.RemoveAllOnClose();
+            Assert.Same(kept, list.Current);
+        }
+
+        [Fact]
         public void ClearLeavesNoCurrent()
         {
             Notices list = MakeList(Make(1, "a"), Make(2, "b"));
