@@ -338,9 +338,12 @@ namespace Client
                 comboBoxChatSendShortcuts.SelectedItem = ClientSettings.General.ChatSendShortcut;
                 checkBoxAutoRecord.IsChecked = ClientSettings.General.AutoRecordStreams;
 
-                checkBoxSaveUserName.IsChecked = ClientSettings.Login.SaveUserName;
-                checkBoxSavePassword.IsChecked = ClientSettings.Login.SavePassword;
-                checkBoxAutoLogin.IsChecked = ClientSettings.Login.AutoLogin;
+                if (ClientSettings.Login != null)
+                {
+                    checkBoxSaveUserName.IsChecked = ClientSettings.Login.SaveUserName;
+                    checkBoxSavePassword.IsChecked = ClientSettings.Login.SavePassword;
+                    checkBoxAutoLogin.IsChecked = ClientSettings.Login.AutoLogin;
+                }
 
                 #endregion
 
@@ -419,7 +422,9 @@ namespace Client
                 // AudioDeviceChanged tells the caller whether the audio streams need rebuilding.
                 if (ClientSettings.AudioInAvailable || ClientSettings.AudioOutAvailable)
                 {
-                    audioQuality = varAudioQualityMap[comboBoxAudioQuality.SelectedIndex];
+                    // The quality box is filled only when an input device exists; with none, the
+                    // stored quality is kept.
+                    audioQuality = comboBoxAudioQuality.SelectedIndex < 0 ? ClientSettings.Audio.Quality : varAudioQualityMap[comboBoxAudioQuality.SelectedIndex];
 
                     varAudioDeviceChanged = ClientSettings.Audio.InDevice != guid;
                     varAudioDeviceChanged |= ClientSettings.Audio.OutDevice != guid2;
@@ -434,7 +439,9 @@ namespace Client
                     // The FPS items were added as ints, so the cast holds.
                     int fps = (int)comboBoxFPS.Items[comboBoxFPS.SelectedIndex];
 
-                    ClientSettings.Video = new VideoSettings(comboBoxVideoIn.SelectedIndex, comboBoxVideoIn.Items[comboBoxVideoIn.SelectedIndex].ToString(), comboBoxResolutions.SelectedIndex, fps, videoQuality, checkBoxAutoVideo.IsChecked.Value);
+                    // With no device selected (a saved index past the list), -1 and an empty name
+                    // are saved, which mean nothing is selected.
+                    ClientSettings.Video = new VideoSettings(comboBoxVideoIn.SelectedIndex, comboBoxVideoIn.SelectedIndex < 0 ? "" : comboBoxVideoIn.Items[comboBoxVideoIn.SelectedIndex].ToString(), comboBoxResolutions.SelectedIndex, fps, videoQuality, checkBoxAutoVideo.IsChecked.Value);
                 }
 
                 // This must be checked before General is replaced below, because the comparison
