@@ -579,6 +579,9 @@ namespace Client
             }
             catch (Exception ex)
             {
+                // As for audio, the half-open outgoing video connection is closed, so the button
+                // does not stay disabled in "Conecting".
+                NetworkManager.CloseOutStreamConnection(StreamTypes.Video);
                 SimpleLogger.WriteException(MethodInfo.GetCurrentMethod(), ex);
             }
         }
@@ -707,6 +710,9 @@ namespace Client
             try
             {
                 varIsClosed = true;
+
+                if (AudioStreamsManager.DS != null)
+                    AudioStreamsManager.DS.CaptureWorkerCrashed -= new EventHandler(DS_CaptureWorkerCrashed);
 
                 NetworkManager.SendChatExit();
 

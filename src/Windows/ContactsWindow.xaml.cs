@@ -982,6 +982,7 @@ namespace Client
                 {
                     SimpleLogger.WriteMessage(MethodBase.GetCurrentMethod(), "Current user == null!");
                     varShutdownApp = true;
+                    varClosingAllowed = true;
                     this.Close();
                 }
                 else
@@ -1061,8 +1062,8 @@ namespace Client
             try
             {
                 // Cancelling the close keeps the app alive in the tray. Only menuItemExit_Click
-                // sets varClosingAllowed, so every other close (title bar, Alt+F4) just hides the
-                // window.
+                // and a login with no current user set varClosingAllowed, so every other close
+                // (title bar, Alt+F4) just hides the window.
                 e.Cancel = !varClosingAllowed;
 
                 if (!varClosingAllowed)
@@ -1393,7 +1394,9 @@ namespace Client
 
         private void tabItemSearch_RequestBringIntoView(object sender, RequestBringIntoViewEventArgs e)
         {
-            (((tabItemSearch.Content as Frame).Content) as SearchContactPage).ContactsWindowRef = this;
+            // The page is not there until the frame has navigated to it; a later request sets it.
+            if ((tabItemSearch.Content as Frame).Content != null)
+                (((tabItemSearch.Content as Frame).Content) as SearchContactPage).ContactsWindowRef = this;
         }
 
         private void varPingTimer_Tick(object sender, EventArgs e)

@@ -102,6 +102,7 @@ namespace Client
             try
             {
                 varIsClosed = true;
+                varNoticesRef.CurrentChanged -= OnCurrentNoticeChanged;
                 varNoticesRef.RemoveAllOnClose();
             }
             catch (Exception ex)
