@@ -79,7 +79,7 @@ namespace Client
                 {
                     return "#FF779DAC";
                 }
-                return "FF000000";
+                return "#FF000000";
             }
         }
     }

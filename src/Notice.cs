@@ -61,7 +61,8 @@ namespace Client
         }
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from the same fields that == compares, so equal notices hash alike.
+            return varUserID.GetHashCode() ^ (varMessage == null ? 0 : varMessage.GetHashCode()) ^ varType.GetHashCode();
         }
 
         uint varUserID;
