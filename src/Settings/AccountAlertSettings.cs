@@ -106,18 +106,18 @@ namespace Client.Settings
         /// <summary>
         /// Shortens a path longer than 40 characters to its start plus "...\" plus the file name,
         /// for 40 characters in all. With a 10-character name, 26 leading characters are kept. A
-        /// file name longer than 36 characters makes the length negative, and Substring then
-        /// throws.
+        /// file name longer than 36 characters keeps no leading characters, only "...\" and the
+        /// name. A null path is returned as it is.
         /// </summary>
         public String SoundPathShort
         {
             get
             {
                 int length = 40;
-                if (varPath.Length <= length) return varPath;
+                if (varPath == null || varPath.Length <= length) return varPath;
                 String name = System.IO.Path.GetFileName(varPath);
                 int newlen = length - name.Length - 1 - 3;
-                String path = varPath.Substring(0, newlen);
+                String path = varPath.Substring(0, Math.Max(newlen, 0));
                 path = path + "...\\" + name;
                 return path;
             }

@@ -144,7 +144,7 @@ namespace Client.Settings
         /// </summary>
         private static void LoadLastUser()
         {
-            // Opened read-only. This key is never closed here.
+            // Opened read-only, and closed once LastUser is read.
             RegistryKey appKey = Registry.CurrentUser.OpenSubKey(@"Software\Norlarix");
             if (appKey == null) appKey = Registry.CurrentUser.CreateSubKey(@"Software\Norlarix");
             if (appKey == null)
@@ -154,6 +154,7 @@ namespace Client.Settings
             }
             Object val = null;
             val = appKey.GetValue("LastUser");
+            appKey.Close();
             if (val == null)
             {
                 varLastUser = "";

@@ -34,9 +34,9 @@ namespace Client.Settings
 
         public override bool Equals(object obj)
         {
-            // Throws when obj is not a Resolution, and fails when it is null.
-            Resolution other = (Resolution)obj;
-            return other.Width == Width && other.Height == Height;
+            // False when obj is null or not a Resolution.
+            Resolution other = obj as Resolution;
+            return other != null && other.Width == Width && other.Height == Height;
         }
 
         public override int GetHashCode()
