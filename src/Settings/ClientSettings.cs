@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Microsoft.DirectX.DirectSound;
@@ -260,7 +261,7 @@ namespace Client.Settings
             val = savedAppKey.GetValue("InDeviceGuid");
             if (val == null)
             {
-                device = varAudioInDevices.Count > 0? varAudioInDevices.Keys.GetEnumerator().Current : Guid.Empty;
+                device = varAudioInDevices.Count > 0? varAudioInDevices.Keys.First() : Guid.Empty;
             }
             else
             {
@@ -271,7 +272,7 @@ namespace Client.Settings
                 // device is never selected.
                 if (!varAudioInDevices.ContainsKey(device))
                 {
-                    device = varAudioInDevices.Count > 0 ? varAudioInDevices.Keys.GetEnumerator().Current : Guid.Empty;
+                    device = varAudioInDevices.Count > 0 ? varAudioInDevices.Keys.First() : Guid.Empty;
                 }
             }
 
@@ -279,14 +280,14 @@ namespace Client.Settings
             val = savedAppKey.GetValue("OutDeviceGuid");
             if (val == null)
             {
-                outDevice = varAudioOutDevices.Count > 0 ? varAudioOutDevices.Keys.GetEnumerator().Current : Guid.Empty;
+                outDevice = varAudioOutDevices.Count > 0 ? varAudioOutDevices.Keys.First() : Guid.Empty;
             }
             else
             {
                 outDevice = new Guid(val.ToString());
                 if (!varAudioOutDevices.ContainsKey(outDevice))
                 {
-                    outDevice = varAudioOutDevices.Count > 0 ? varAudioOutDevices.Keys.GetEnumerator().Current : Guid.Empty;
+                    outDevice = varAudioOutDevices.Count > 0 ? varAudioOutDevices.Keys.First() : Guid.Empty;
                 }
             }
 
