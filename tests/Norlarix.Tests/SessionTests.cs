@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using Client.Network;
 using Client.Network.Requests;
 using Client.Network.Sessions;
 using Xunit;
@@ -61,6 +62,26 @@ namespace Norlarix.Tests
             byte[] password = reader.ReadBytes(readShort());
             Assert.Equal("alice", Encoding.Unicode.GetString(server.Decrypt(name)));
             Assert.Equal(hash, server.Decrypt(password));
+        }
+
+        class FieldPacket : PacketOut
+        {
+            public FieldPacket(string text, int len) : base(RequestPacketCodes.Login)
+            {
+                FillString(text, len);
+                WriteByte(7);
+            }
+        }
+
+        [Fact]
+        public void FixedFieldHoldsTheWholeTextAndIsPaddedToItsLength()
+        {
+            byte[] data = new FieldPacket("alice", 16).Data;
+
+            Assert.Equal(17, data.Length);
+            Assert.Equal("alice\0\0\0", Encoding.Unicode.GetString(data, 0, 16));
+            Assert.Equal(7, data[16]);
+            Assert.Equal("ali", Encoding.Unicode.GetString(new FieldPacket("alice", 6).Data, 0, 6));
         }
     }
 }

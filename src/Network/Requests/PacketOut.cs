@@ -110,8 +110,7 @@ namespace Client.Network.Requests {
 		}
 
 		/// <summary>
-		/// Reserves exactly len zero bytes, then overlays the text; the byte count written is
-		/// capped by character count, not byte count.
+		/// Reserves exactly len zero bytes, then overlays the text's UTF-16 bytes, cut at len bytes.
 		/// </summary>
 		public virtual void FillString(string str, int len) {
 			long pos = Position;
@@ -120,8 +119,9 @@ namespace Client.Network.Requests {
 				return;
 			}
 			Position = pos;
-			if(str.Length > 0) {
-				Write(Encoding.Unicode.GetBytes(str), 0, (len > str.Length) ? str.Length : len);
+			byte[] temp = Encoding.Unicode.GetBytes(str);
+			if(temp.Length > 0) {
+				Write(temp, 0, (len > temp.Length) ? temp.Length : len);
 			}
 			Position = pos + len;
 		}
