@@ -271,6 +271,7 @@ namespace Client.Network
             catch (Exception e)
             {
                 SimpleLogger.WriteException(MethodBase.GetCurrentMethod(), e);
+                socket.Close();
             }
 
             bool xor = varSessionType.Name == "XOREncryptedSession";
@@ -425,6 +426,11 @@ namespace Client.Network
             {
                 SocketError error;
                 int sent = socket.EndSend(result, out error);
+                if (error != SocketError.Success)
+                {
+                    Disconnect(socket);
+                    return;
+                }
 
                 state.EndSend(sent);
 
@@ -462,9 +468,10 @@ namespace Client.Network
 
         public void Disconnect()
         {
-            // external call
+            // external call; the flag is cleared here too, in case the connection had already dropped
             varExternalClose = true;
             Disconnect(varSocket);
+            varExternalClose = false;
         }
 
         private void Disconnect(Socket socket)

@@ -100,5 +100,25 @@ namespace Norlarix.Tests
 
             Assert.Equal(sent, WaitFor(sent.Count));
         }
+
+        [Fact]
+        public void DropAfterReconnectIsReportedThoughDisconnectWasCalledOnTheDroppedOne()
+        {
+            AutoResetEvent established = new AutoResetEvent(false);
+            AutoResetEvent disconnected = new AutoResetEvent(false);
+            varConnection.OnDisconnect += (sender, arg) => disconnected.Set();
+
+            varPeer.Close();
+            Assert.True(disconnected.WaitOne(5000));
+            varConnection.Disconnect();
+
+            varConnection.OnEstablish += sender => established.Set();
+            varConnection.Connect();
+            varPeer = varListener.AcceptSocket();
+            Assert.True(established.WaitOne(5000));
+            varPeer.Close();
+
+            Assert.True(disconnected.WaitOne(5000));
+        }
     }
 }
