@@ -22,7 +22,7 @@ namespace Client.Network
             #region Members
             private Socket varSocket = null;
             private byte[] varBuffer = new byte[MaxChunkSize];
-            private byte[] varData = new byte[ushort.MaxValue];
+            private byte[] varData = new byte[ushort.MaxValue + MaxChunkSize]; //largest page plus one chunk read past its end
             private int varReceived = 0;
             private ushort varPacketLength = 0;
             private int varSent = 0;
@@ -47,15 +47,15 @@ namespace Client.Network
             #endregion
 
             #region Public Methods
-            public bool EndReceiveControlPacket(int read, out byte control)
+            public bool EndReceiveControlPacket(int read, int index, out byte control)
             {
                 control = 255;
-                if(read != 1)
+                if(index >= read)
                 {
                    return false; 
                 }
 
-                control = varBuffer[0];
+                control = varBuffer[index];
 
                 return true;
             }
@@ -331,8 +331,10 @@ namespace Client.Network
                 if (varOnReceive != null)
                 {
                     varOnReceive(this, new OnReceiveOggArg(handle, hlength, blength));
+                    return;
                 }
             }
+            Marshal.FreeCoTaskMem(handle);
         }
 
         private void Disconnect(Socket socket)
@@ -459,7 +461,7 @@ namespace Client.Network
                     if (varClientType == ClientType.StreamProvider)
                     {
                         byte control = 0;
-                        if (state.EndReceiveControlPacket(read, out control))
+                        for (int i = 0; state.EndReceiveControlPacket(read, i, out control); i++)
                         {
                             ControlPacketReceived(control);
                         }
@@ -521,6 +523,11 @@ namespace Client.Network
             {
                 SocketError error;
                 int sent = socket.EndSend(result, out error);
+                if (error != SocketError.Success)
+                {
+                    Disconnect(socket);
+                    return;
+                }
 
                 state.EndSend(sent);
 

@@ -124,6 +124,20 @@ namespace Norlarix.Tests
         }
 
         [Fact]
+        public void LargestPagesBackToBackComeOutWhole()
+        {
+            OpenToListener();
+            byte[] page = Page(Enumerable.Repeat((byte)255, 255).ToArray());
+
+            varPeer.Send(page.Concat(page).ToArray());
+
+            List<Tuple<ushort, ushort, byte[]>> pages = WaitFor(2);
+            Assert.Equal(2, pages.Count);
+            Assert.Equal(page, pages[1].Item3);
+            Assert.False(varDisconnected.WaitOne(0));
+        }
+
+        [Fact]
         public void RefusedConnectDisconnectsWithoutEstablish()
         {
             ushort port = (ushort)((IPEndPoint)varListener.LocalEndpoint).Port;
