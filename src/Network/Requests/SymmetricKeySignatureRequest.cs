@@ -1,6 +1,7 @@
 namespace Client.Network.Requests {
 	/// <summary>
-	/// Header length is the raw key length; the key is sent unencrypted.
+	/// Header length is the given key's length; the key is sent as given, which the caller has
+	/// encrypted with the server's public key (IEncryptedSession.EncryptSymmetricKey).
 	/// </summary>
 	class SymmetricKeySignatureRequest : PacketOut {
 		public SymmetricKeySignatureRequest(byte[] symmetrickey)

@@ -109,12 +109,14 @@ namespace Client.Network.Sessions
                 throw new Exception("Symmetric algorithm is not initialized.");
             }
 
-            ICryptoTransform encoder = SAInstance.CreateEncryptor();
-            MemoryStream ms = new MemoryStream();
-            CryptoStream cs = new CryptoStream(ms, encoder, CryptoStreamMode.Write);
-            cs.Write(data, 0, data.Length);
-            cs.FlushFinalBlock();
-            return ms.ToArray();
+            using (ICryptoTransform encoder = SAInstance.CreateEncryptor())
+            using (MemoryStream ms = new MemoryStream())
+            using (CryptoStream cs = new CryptoStream(ms, encoder, CryptoStreamMode.Write))
+            {
+                cs.Write(data, 0, data.Length);
+                cs.FlushFinalBlock();
+                return ms.ToArray();
+            }
         }
 
         byte[] IEncryptedSession.Decrypt(byte[] data)
@@ -124,11 +126,13 @@ namespace Client.Network.Sessions
                 throw new Exception("Symmetric algorithm is not initialized.");
             }
 
-            ICryptoTransform encoder = SAInstance.CreateDecryptor();
-            MemoryStream ms = new MemoryStream(data);
-            CryptoStream cs = new CryptoStream(ms, encoder, CryptoStreamMode.Read);
-            BinaryReader sr = new BinaryReader(cs);           
-            return sr.ReadBytes(data.Length);
+            using (ICryptoTransform encoder = SAInstance.CreateDecryptor())
+            using (MemoryStream ms = new MemoryStream(data))
+            using (CryptoStream cs = new CryptoStream(ms, encoder, CryptoStreamMode.Read))
+            using (BinaryReader sr = new BinaryReader(cs))
+            {
+                return sr.ReadBytes(data.Length);
+            }
         }
         #endregion
 
