@@ -373,7 +373,11 @@ namespace Client.Network
         {
             OggStreamNetworkConnection con = null;
             Object[] c = null;
-            if (varVideoStreamConnections.TryGetValue(userid, out c))
+            lock (varVideoStreamConnections)
+            {
+                varVideoStreamConnections.TryGetValue(userid, out c);
+            }
+            if (c != null)
             {
                 // Slot 0 always holds the connection, as stored by OpenInVideoStreamConnection.
                 con = c[0] as OggStreamNetworkConnection;
@@ -416,7 +420,11 @@ namespace Client.Network
         {
             OggStreamNetworkConnection con = null;
             Object[] c = null;
-            if (varAudioStreamConnections.TryGetValue(userid, out c))
+            lock (varAudioStreamConnections)
+            {
+                varAudioStreamConnections.TryGetValue(userid, out c);
+            }
+            if (c != null)
             {
                 con = c[0] as OggStreamNetworkConnection;
                 // The disconnect happens before removal, as for video.
@@ -863,17 +871,27 @@ namespace Client.Network
                     // loop. The loop ends because each pass removes the key it just read.
                     while (varVideoStreamConnections.Keys.Count > 0)
                     {
-                        var enumerator = varVideoStreamConnections.GetEnumerator();
-                        enumerator.MoveNext();
-                        CloseInVideoStreamConnection(enumerator.Current.Key);
+                        UInt32 key;
+                        lock (varVideoStreamConnections)
+                        {
+                            var enumerator = varVideoStreamConnections.GetEnumerator();
+                            if (!enumerator.MoveNext()) break;
+                            key = enumerator.Current.Key;
+                        }
+                        CloseInVideoStreamConnection(key);
                     }
 
                     // Same pattern as the video loop above, for the incoming audio streams.
                     while (varAudioStreamConnections.Keys.Count > 0)
                     {
-                        var enumerator = varAudioStreamConnections.GetEnumerator();
-                        enumerator.MoveNext();
-                        CloseInAudioStreamConnection(enumerator.Current.Key);
+                        UInt32 key;
+                        lock (varAudioStreamConnections)
+                        {
+                            var enumerator = varAudioStreamConnections.GetEnumerator();
+                            if (!enumerator.MoveNext()) break;
+                            key = enumerator.Current.Key;
+                        }
+                        CloseInAudioStreamConnection(key);
                     }
                 }
             }
