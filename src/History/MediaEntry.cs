@@ -207,9 +207,9 @@ namespace Client.History
             varFile.Seek(0, SeekOrigin.Begin);
         }
         /// <summary>
-        /// Binary search over the file for the page whose granule distance from the first page is
-        /// within 1000 of the requested time offset in milliseconds. It leaves the file positioned
-        /// at that page.
+        /// Binary search over the file for the page whose granule distance from the first frame
+        /// page is within 1000 of the requested time offset in milliseconds. It leaves the file
+        /// positioned at that page, or returns Failed when no such page is found.
         /// </summary>
         public SeekResult SeekToPosition(uint streamno, DateTime time)
         {
@@ -225,11 +225,13 @@ namespace Client.History
             UInt64 granuleA = 0;
             UInt64 granuleB = 0;
 
-            // skip the 1st page (header, comment, setup)
+            // skip the two header pages (header; comment and setup)
             SeekToStart();
-            // The first page's granule position is the base that later pages are measured from.
-            if (!ReadOggInfo(streamno, ref keyframe, ref granuleB))
-               return SeekResult.Failed;
+            // The first frame page's granule position is the base that later pages are measured
+            // from; the header pages hold none.
+            for (int i = 0; i < 3; i++)
+                if (!ReadOggInfo(streamno, ref keyframe, ref granuleB))
+                   return SeekResult.Failed;
 
             // now we are a bit closer to the required position
             Int64 curPos = 0;
@@ -243,12 +245,17 @@ namespace Client.History
                 // The step halves each round. For a 1 MB file, the first probes are at 512 KB and
                 // then 512 KB plus or minus 256 KB.
                 max = max / 2;
+                // A zero step would probe the same place again forever.
+                if (max == 0)
+                    return SeekResult.Failed;
                 curPos += side * max;
 
                 varFile.Seek(curPos, SeekOrigin.Begin);
                 int red = varFile.Read(varHelper, 0, 8192);
                 if (red <= 0)
-                    break;
+                    return SeekResult.Failed;
+                // Bytes past this read are left from earlier reads and are not searched.
+                Array.Clear(varHelper, red, varHelper.Length - red);
 
                 // A match at index 0 counts as not found, so a read that starts exactly on a page
                 // boundary makes the search step on.
@@ -256,8 +263,9 @@ namespace Client.History
                 if (delta > 0)
                 {
                     curPos += delta;
+                    varFile.Seek(curPos, SeekOrigin.Begin);
                     if (!ReadOggInfo(streamno, ref keyframe, ref granuleA))
-                        break;
+                        return SeekResult.Failed;
 
                     if (granuleA - granuleB > diff)
                     {
