@@ -83,18 +83,21 @@ namespace Client {
 
         /// <summary>
         /// Lists are reloaded on every activation so files written while the window was hidden
-        /// appear; open selections are then re-read.
+        /// appear; open selections are then selected again, which re-reads their logs.
         /// </summary>
         private void Window_Activated(object sender, EventArgs e) {
+            // Taken before the reload, which clears the lists and their selections.
+            ChatFileEntry chat = this.listViewChats.SelectedItem as ChatFileEntry;
+            ChatFileEntry privateChat = this.listViewPrivateChats.SelectedItem as ChatFileEntry;
             LoadChats();
 			LoadPrivateChats();
 			LoadSessions();
 
-            if(this.listViewChats.SelectedItem != null) {
-                LoadChat((ChatFileEntry)this.listViewChats.SelectedItem);
+            if(chat != null) {
+                this.listViewChats.SelectedItem = this.listViewChats.Items.Cast<ChatFileEntry>().FirstOrDefault(x => x.FileName == chat.FileName);
             }
-			if(this.listViewPrivateChats.SelectedItem != null) {
-                LoadPrivateChat((ChatFileEntry)this.listViewPrivateChats.SelectedItem);
+			if(privateChat != null) {
+                this.listViewPrivateChats.SelectedItem = this.listViewPrivateChats.Items.Cast<ChatFileEntry>().FirstOrDefault(x => x.FileName == privateChat.FileName);
             }
 		}
 
@@ -111,6 +114,17 @@ namespace Client {
                 // so the loop always inspects index 0 until the list is empty.
                 while(varPlaybackWindows.Count > 0) {
                     varPlaybackWindows[0].Close();
+                }
+                foreach(AudioStreamPlayback playback in varAudioPlaybacks) {
+                    playback.StopPlayback();
+                }
+                varAudioPlaybacks.Clear();
+                // A single entry is stopped as the Stop button does; its cleanup, queued from
+                // the player's Closed or PlaybackStopped event, stops the entry timer.
+                if(varSingleVideoPlayback != null) {
+                    varSingleVideoPlayback.Close();
+                } else if(varSingleAudioPlayback != null) {
+                    varSingleAudioPlayback.StopPlayback();
                 }
             }
             catch(Exception ex) {
@@ -344,9 +358,8 @@ namespace Client {
 		}
 
 		private void listViewSessions_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-			// Only the session-playing flag is checked here; SwitchButtons also considers a single
-			// entry playing.
-			this.buttonPlay.IsEnabled = (this.listViewSessions.SelectedItem != null) && (!varIsSessionPlaying);
+			// As in SwitchButtons, Play stays disabled while a session or a single entry plays.
+			this.buttonPlay.IsEnabled = (this.listViewSessions.SelectedItem != null) && (!varIsSessionPlaying) && (!varIsSingleEntryPlaying);
             if(this.listViewSessions.SelectedItem != null) {
                 LoadSession((MediaSession)this.listViewSessions.SelectedItem);
             }
