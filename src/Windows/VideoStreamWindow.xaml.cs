@@ -190,45 +190,48 @@ namespace Client {
 						varOutHandle = Marshal.AllocCoTaskMem(varVideoWidth * varVideoHeight * 3);
 					}
 				} else {
-					// The lock keeps the checkbox handler from closing or replacing the recording
-					// entry mid-write.
-					Monitor.Enter(varLocker);
 					try {
-						if(varMediaEntry != null && varMediaEntry.IsActive) {
-							// A new recording gets the two stream headers first so the file can be
-							// decoded on its own.
-							if(varMediaEntry.PagesWritten == 0) {
-								varMediaEntry.WriteData(varHeaders[0], varHeaderLengths[0] + varBodyLengths[0]);
-								varMediaEntry.WriteData(varHeaders[1], varHeaderLengths[1] + varBodyLengths[1]);
-							}
+						// The lock keeps the checkbox handler from closing or replacing the recording
+						// entry mid-write.
+						Monitor.Enter(varLocker);
+						try {
+							if(varMediaEntry != null && varMediaEntry.IsActive) {
+								// A new recording gets the two stream headers first so the file can be
+								// decoded on its own.
+								if(varMediaEntry.PagesWritten == 0) {
+									varMediaEntry.WriteData(varHeaders[0], varHeaderLengths[0] + varBodyLengths[0]);
+									varMediaEntry.WriteData(varHeaders[1], varHeaderLengths[1] + varBodyLengths[1]);
+								}
 
-							varMediaEntry.WriteData(arg.Data, arg.HeaderLength + arg.BodyLength);
+								varMediaEntry.WriteData(arg.Data, arg.HeaderLength + arg.BodyLength);
+							}
+						} finally {
+							Monitor.Exit(varLocker);
+						}
+
+						Codec.CodecResults res = Codec.PushEncodedBuffer(
+							varStreamNumber, arg.Data, arg.HeaderLength, arg.BodyLength);
+						if(res != Codec.CodecResults.Success) throw new Exception("PushEncodedBuffer failed.");
+
+						bool isKeyFrame = false;
+						ulong decodedInTime = 0;
+						res = Codec.PopRGBFrame(varStreamNumber, varOutHandle, out isKeyFrame, out decodedInTime);
+						if(res == Codec.CodecResults.Success) {
+							// Frames are not shown until a key frame arrives, since earlier frames
+							// have no reference to decode against.
+							varKeyFrameReceived |= isKeyFrame;
+						
+							if(Dispatcher != null && varKeyFrameReceived) Dispatcher.Invoke(DispatcherPriority.Normal, OnVideoStreamImage, null);
+						}
+
+						//We have to wait until keyframe is received
+						if(varKeyFrameReceived && varWindowNotUpdated) {
+							Dispatcher.Invoke(DispatcherPriority.Normal, OnUpdateWindow, null);
 						}
 					} finally {
-						Monitor.Exit(varLocker);
+						// Freed also when recording or decoding the packet throws.
+						Marshal.FreeCoTaskMem(arg.Data);
 					}
-
-					Codec.CodecResults res = Codec.PushEncodedBuffer(
-						varStreamNumber, arg.Data, arg.HeaderLength, arg.BodyLength);
-					if(res != Codec.CodecResults.Success) throw new Exception("PushEncodedBuffer failed.");
-
-					bool isKeyFrame = false;
-					ulong decodedInTime = 0;
-					res = Codec.PopRGBFrame(varStreamNumber, varOutHandle, out isKeyFrame, out decodedInTime);
-					if(res == Codec.CodecResults.Success) {
-						// Frames are not shown until a key frame arrives, since earlier frames
-						// have no reference to decode against.
-						varKeyFrameReceived |= isKeyFrame;
-						
-						if(Dispatcher != null && varKeyFrameReceived) Dispatcher.Invoke(DispatcherPriority.Normal, OnVideoStreamImage, null);
-					}
-
-					//We have to wait until keyframe is received
-					if(varKeyFrameReceived && varWindowNotUpdated) {
-						Dispatcher.Invoke(DispatcherPriority.Normal, OnUpdateWindow, null);
-					}
-
-					Marshal.FreeCoTaskMem(arg.Data);
 				}
 			} catch(Exception exc) {
 				SimpleLogger.WriteException(MethodInfo.GetCurrentMethod(), exc);
@@ -305,10 +308,10 @@ namespace Client {
 					}
 				} else {
 					// Unchecking closes and drops the recording under the lock so the receive
-					// thread stops writing to it.
+					// thread stops writing to it. There is none when no entry could be made.
 					Monitor.Enter(varLocker);
 					try {
-						varMediaEntry.Close();
+						if(varMediaEntry != null) varMediaEntry.Close();
 						varMediaEntry = null;
 					} finally {
 						Monitor.Exit(varLocker);
