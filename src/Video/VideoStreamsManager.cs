@@ -169,7 +169,12 @@ namespace Client.Video
             varVideoCapture.SampleGrabbed += OnSampleGrabbed;
 
             Codec.CodecResults result = Codec.OpenVideoEncodingStream(out varEncoderNo, width, height, 64000, quality, fps);
-            if (result != Codec.CodecResults.Success) throw new Exception(result.ToString());
+            if (result != Codec.CodecResults.Success)
+            {
+                // As below, the capture already made is torn down before throwing.
+                Dispose();
+                throw new Exception(result.ToString());
+            }
 
             int bodylength = 0;
             int splength = 0;
@@ -199,6 +204,7 @@ namespace Client.Video
                 result = Codec.GetEncodedVideoPage(varEncoderNo, spspacket.Data, out bodylength, out splength, out iskeyframe);
                 if (result != Codec.CodecResults.Success)
                 {
+                    spspacket.Dispose();
                     Dispose();
                     throw new Exception("Video Encoder Error. GetEncodedVideoPage returns " + result.ToString() + ". Success expected.");
                 }
@@ -337,15 +343,20 @@ namespace Client.Video
                 if (result != Codec.CodecResults.BufferTooSmall) throw new Exception("Video Encoder Error. GetEncodedVideoPage returns " + result.ToString() + ". BufferTooSmall or SourceBufferIsEmpty expected.");
 
                 EncodedPage epack = new EncodedPage(bodylength, splength);
-                result = Codec.GetEncodedVideoPage(varEncoderNo, epack.Data, out bodylength, out splength, out iskeyframe);
-                if (result != Codec.CodecResults.Success) throw new Exception("Video Encoder Error. GetEncodedVideoPage returns " + result.ToString() + ". Succcess expected.");
+                try
+                {
+                    result = Codec.GetEncodedVideoPage(varEncoderNo, epack.Data, out bodylength, out splength, out iskeyframe);
+                    if (result != Codec.CodecResults.Success) throw new Exception("Video Encoder Error. GetEncodedVideoPage returns " + result.ToString() + ". Succcess expected.");
 
-                byte[] array = new byte[epack.BodyLength + epack.HeaderLength];
-                Marshal.Copy(epack.Data, array, 0, epack.BodyLength + epack.HeaderLength);
-                lock (varLocker) { varStatistics.Data(array.Length + 40); }
-                NetworkManager.SendVideoStreamPage(array);
-
-                epack.Dispose();
+                    byte[] array = new byte[epack.BodyLength + epack.HeaderLength];
+                    Marshal.Copy(epack.Data, array, 0, epack.BodyLength + epack.HeaderLength);
+                    lock (varLocker) { varStatistics.Data(array.Length + 40); }
+                    NetworkManager.SendVideoStreamPage(array);
+                }
+                finally
+                {
+                    epack.Dispose();
+                }
             }
 
             varFrameNumber++;
@@ -355,9 +366,9 @@ namespace Client.Video
 
         /// <summary>
         /// The order matters. Capture stops first so no new samples arrive, then abort is signalled
-        /// and the worker joined, and only then are the handles and the encoder closed, so nothing
-        /// waits on or encodes with a closed resource. On a join timeout the method throws and
-        /// those stay open.
+        /// and the worker joined, and only then are the handles, the encoder and the processor
+        /// counter closed, so nothing waits on, encodes with or reads a closed resource. On a join
+        /// timeout the method throws and those stay open.
         /// </summary>
         public void Dispose()
         {
@@ -377,6 +388,7 @@ namespace Client.Video
             if (varWaitHandles[1] != null) varWaitHandles[1].Close();
 
             Codec.CloseVideoEncodingStream(varEncoderNo);
+            varProcessorLoad.Dispose();
         }
 
         int varFPS = -1;
