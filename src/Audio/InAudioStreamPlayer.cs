@@ -153,39 +153,45 @@ namespace Client.Audio
                 }
                 else
                 {
-                    lock (varLocker)
+                    try
                     {
-                        if (varMediaEntry != null && varMediaEntry.IsActive)
+                        lock (varLocker)
                         {
-                            if (varMediaEntry.PagesWritten == 0)
+                            if (varMediaEntry != null && varMediaEntry.IsActive)
                             {
-                                varMediaEntry.WriteData(varHeaders[0], varHeaderLengths[0] + varBodyLengths[0]);
-                                varMediaEntry.WriteData(varHeaders[1], varHeaderLengths[1] + varBodyLengths[1]);
+                                if (varMediaEntry.PagesWritten == 0)
+                                {
+                                    varMediaEntry.WriteData(varHeaders[0], varHeaderLengths[0] + varBodyLengths[0]);
+                                    varMediaEntry.WriteData(varHeaders[1], varHeaderLengths[1] + varBodyLengths[1]);
+                                }
+                                varMediaEntry.WriteData(arg.Data, arg.HeaderLength + arg.BodyLength);
                             }
-                            varMediaEntry.WriteData(arg.Data, arg.HeaderLength + arg.BodyLength);
+                        }
+
+                        Codec.CodecResults ret = Codec.PushEncodedAudio(varStreamNumber, arg.Data, arg.HeaderLength, arg.BodyLength);
+                        if (ret != Codec.CodecResults.Success)
+                            throw new Exception("PushEncodedBuffer failed. " + arg.HeaderLength.ToString() + " " + arg.BodyLength.ToString());
+
+                        int bytesReturned = 0;
+
+                        while (true)
+                        {
+                            bytesReturned = 0;
+                            ret = Codec.PopPCMFrame(varStreamNumber, varSample, out bytesReturned);
+
+                            if (ret != Codec.CodecResults.Success)
+                                break;
+
+                            Marshal.Copy(varSample, varBuffer, 0, bytesReturned);
+                            varDirectSound.PushSourceSamples(varSourceNo, varBuffer.Clone() as byte[]);
+                            Thread.Sleep(0);
                         }
                     }
-
-                    Codec.CodecResults ret = Codec.PushEncodedAudio(varStreamNumber, arg.Data, arg.HeaderLength, arg.BodyLength);
-                    if (ret != Codec.CodecResults.Success)
-                        throw new Exception("PushEncodedBuffer failed. " + arg.HeaderLength.ToString() + " " + arg.BodyLength.ToString());
-
-					int bytesReturned = 0;
-
-                    while (true)
+                    finally
                     {
-                        bytesReturned = 0;
-                        ret = Codec.PopPCMFrame(varStreamNumber, varSample, out bytesReturned);
-
-                        if (ret != Codec.CodecResults.Success)
-                            break;
-
-                        Marshal.Copy(varSample, varBuffer, 0, bytesReturned);
-                        varDirectSound.PushSourceSamples(varSourceNo, varBuffer.Clone() as byte[]);
-                        Thread.Sleep(0);
+                        // Freed also when recording, pushing or decoding the packet throws.
+                        Marshal.FreeCoTaskMem(arg.Data);
                     }
-
-                    Marshal.FreeCoTaskMem(arg.Data);
                 }
             }
             catch (Exception ex)
