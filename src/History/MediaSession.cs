@@ -138,6 +138,9 @@ namespace Client.History
             catch (Exception e)
             {
                 Client.Tools.SimpleLogger.WriteException(MethodInfo.GetCurrentMethod(), e);
+                // The entries already read are closed, since nothing can reach them afterwards.
+                foreach (MediaEntry entry in varEntries)
+                    entry.Close();
                 // Every failure is reported as a corrupted file; the original exception only
                 // reaches the log.
                 throw new Exception("Session file is corrupted.");
