@@ -230,8 +230,10 @@ namespace Client.History
             // The first frame page's granule position is the base that later pages are measured
             // from; the header pages hold none.
             for (int i = 0; i < 3; i++)
+            {
                 if (!ReadOggInfo(streamno, ref keyframe, ref granuleB))
-                   return SeekResult.Failed;
+                    return SeekResult.Failed;
+            }
 
             // now we are a bit closer to the required position
             Int64 curPos = 0;
