@@ -853,6 +853,24 @@ namespace Client.Network
             }
         }
 
+        /// <summary>
+        /// Gives, under the table's lock, a key that the stream table still holds; false once it
+        /// is empty.
+        /// </summary>
+        private static bool TryGetAnyKey(Dictionary<UInt32, Object[]> table, out UInt32 key)
+        {
+            lock (table)
+            {
+                foreach (UInt32 k in table.Keys)
+                {
+                    key = k;
+                    return true;
+                }
+            }
+            key = 0;
+            return false;
+        }
+
         static void LoginServerConnection_OnActionResult(SecuredNetworkConnection sender, OnReceiveArg arg)
         {
             try
@@ -866,31 +884,19 @@ namespace Client.Network
                 // incoming video and audio stream is torn down here, whichever window opened it.
                 if (response.Result == ActionResults.ChatExit)
                 {
-                    // A new enumerator is taken on every pass because CloseInVideoStreamConnection
-                    // removes the entry, which would invalidate an enumerator held across the
-                    // loop. The loop ends because each pass removes the key it just read.
-                    while (varVideoStreamConnections.Keys.Count > 0)
+                    // A key is taken afresh, under the table's lock, on every pass because
+                    // CloseInVideoStreamConnection removes the entry, which would invalidate an
+                    // enumerator held across the loop. The loop ends because each pass removes the
+                    // key it just read.
+                    UInt32 key;
+                    while (TryGetAnyKey(varVideoStreamConnections, out key))
                     {
-                        UInt32 key;
-                        lock (varVideoStreamConnections)
-                        {
-                            var enumerator = varVideoStreamConnections.GetEnumerator();
-                            if (!enumerator.MoveNext()) break;
-                            key = enumerator.Current.Key;
-                        }
                         CloseInVideoStreamConnection(key);
                     }
 
                     // Same pattern as the video loop above, for the incoming audio streams.
-                    while (varAudioStreamConnections.Keys.Count > 0)
+                    while (TryGetAnyKey(varAudioStreamConnections, out key))
                     {
-                        UInt32 key;
-                        lock (varAudioStreamConnections)
-                        {
-                            var enumerator = varAudioStreamConnections.GetEnumerator();
-                            if (!enumerator.MoveNext()) break;
-                            key = enumerator.Current.Key;
-                        }
                         CloseInAudioStreamConnection(key);
                     }
                 }
