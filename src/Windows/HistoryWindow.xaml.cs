@@ -108,23 +108,16 @@ namespace Client {
                 // instead and kept for reuse; Hide is queued because it cannot run inside the
                 // Closing handler itself.
                 if(!varClosingAllowed){ this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new HideDelegate(Hide)); }
+                // A session replay, its audio players included, or a single entry is stopped as the
+                // Stop button does; a single entry's cleanup, queued from its player's Closed or
+                // PlaybackStopped event, stops the entry timer.
+                buttonStop_Click(this, new RoutedEventArgs());
                 varSessionTimer.Stop();
                 varIsSessionPlaying = false;
                 // Each Close raises Closed, and window_Closed removes that window from the list,
                 // so the loop always inspects index 0 until the list is empty.
                 while(varPlaybackWindows.Count > 0) {
                     varPlaybackWindows[0].Close();
-                }
-                foreach(AudioStreamPlayback playback in varAudioPlaybacks) {
-                    playback.StopPlayback();
-                }
-                varAudioPlaybacks.Clear();
-                // A single entry is stopped as the Stop button does; its cleanup, queued from
-                // the player's Closed or PlaybackStopped event, stops the entry timer.
-                if(varSingleVideoPlayback != null) {
-                    varSingleVideoPlayback.Close();
-                } else if(varSingleAudioPlayback != null) {
-                    varSingleAudioPlayback.StopPlayback();
                 }
             }
             catch(Exception ex) {
